@@ -131,9 +131,9 @@ namespace Veltevan
                     {
                         CSVLine Line = VersionsCSV[i];
 
-                        // Rows with one item or fewer are skipped, but a row with exactly two
-                        // items would throw on Line[2], and that exception ends up in the catch.
-                        if (Line.ItemCount > 1)
+                        // Rows with fewer than three items (label, product name, version) are
+                        // skipped.
+                        if (Line.ItemCount > 2)
                             if (Line[0] == "Program Startup:" && Line[1] == Application.ProductName)
                             {
                                 bFoundRecord = true;
@@ -176,13 +176,13 @@ namespace Veltevan
             StreamReader reader = null;
             try
             {
-                if (m_FileInfo != null)
+                // A log file that does not exist yet keeps the current rows, as a new file starts
+                // empty.
+                if (m_FileInfo != null && File.Exists(m_FileInfo.FullName))
                 {
                     String sLine = null;
                     CSVArray InMemoryLines = new CSVArray(1024);
 
-                    // File.OpenText throws if the file does not exist, so a new log path goes to
-                    // the catch and keeps the current rows.
                     reader = File.OpenText(m_FileInfo.FullName);
 
                     while (!reader.EndOfStream)

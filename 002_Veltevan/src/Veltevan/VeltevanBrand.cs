@@ -64,21 +64,24 @@ namespace Veltevan
         public static System.Windows.Forms.Cursor Load(byte[] resourceBytes)
         {
             System.Windows.Forms.Cursor cursor = null;
+            string tempFileName = null;
 
             try
             {
-                string tempFileName = System.IO.Path.GetTempFileName();
+                tempFileName = System.IO.Path.GetTempFileName();
                 System.IO.File.WriteAllBytes(tempFileName, resourceBytes);
                 IntPtr cursorHandle = LoadCursorFromFile (tempFileName);
                 // If LoadCursorFromFile fails it returns IntPtr.Zero, and the Cursor constructor
                 // then throws, so the result is null.
                 cursor = new System.Windows.Forms.Cursor (cursorHandle);
-                // Delete runs only on success. If an earlier step throws, the temp file is left
-                // behind.
-                System.IO.File.Delete(tempFileName);
             }
             catch
             {
+            }
+            finally
+            {
+                // The temp file goes whether or not the cursor loaded.
+                try { if (tempFileName != null) System.IO.File.Delete(tempFileName); } catch { }
             }
 
             return cursor;
