@@ -24,7 +24,7 @@ namespace Veltevan
             m_port.Parity      = Parity.None;
 	        m_port.StopBits    = StopBits.One;
 	        m_port.Handshake   = Handshake.None;
-	        m_port.DiscardNull = true;
+	        try{ m_port.DiscardNull = true; } catch{}  // not every runtime has it
 	        m_port.NewLine     = "\r";
             m_port.WriteBufferSize = 2048;
 	        m_port.ReadBufferSize  = 4096;
@@ -57,8 +57,9 @@ namespace Veltevan
         // .................................................................................
         public bool DiscardNull
         {
-            get{ return m_port.DiscardNull; }
-            set{ m_port.DiscardNull = value; }
+            // Reports false, and ignores the value, on a runtime without DiscardNull.
+            get{ try{ return m_port.DiscardNull; } catch{} return false; }
+            set{ try{ m_port.DiscardNull = value; } catch{} }
         }
         // .................................................................................
         public void EnableDtrRts(){ m_port.DtrEnable = true; m_port.RtsEnable = true;}
