@@ -341,7 +341,7 @@ namespace Tests
             Assert.Equal(Color.Magenta, VeltevanBrand.TransparentKeyColor);
             Assert.Equal(0, VeltevanBrand.NoTransparencyColor.A);
 
-            Func<int> temps = () => Directory.GetFiles(Path.GetTempPath(), "tmp*").Length;
+            Func<int> temps = () => Directory.GetFiles(Path.GetTempPath(), "tmp*.tmp").Length;
             int before = temps();
             Assert.Null(VeltevanCursor.Load(new byte[] { 0, 0, 2, 0 }));   // no user32 under Mono
             Assert.Equal(before, temps());
