@@ -57,7 +57,7 @@ namespace Tests
                 uc.CenterViewOnDesign();
                 RectangleF c2 = uc.FirstTile.GetBounds();
                 Assert.Equal(300, c2.X + c2.Width / 2, 0);
-                Assert.Equal(14 + (370 - 16) / 2f + 8, c2.Y + c2.Height / 2, 0);
+                Assert.Equal(14 + 370 / 2f, c2.Y + c2.Height / 2, 0);
 
                 // hovering near the screen's corner shows the drag handle there
                 uc.CenterViewOnWorkspace();
