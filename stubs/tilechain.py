@@ -244,8 +244,8 @@ class Chain:
             index = struct.unpack_from('>H', payload, 18)[0]
             self.note('SOI call %d' % index)
             result, params = self.device.call(index, payload[28:])
-            rpc = bytes([RPC_REP, payload[17], 0, 0, 0, 0, 0, 0])
-            rpc = rpc[:2] + struct.pack('>H', index) + rpc[4:] + u32(1 + len(params)) + bytes([result]) + params
+            rpc = bytes([RPC_REP, payload[17]]) + struct.pack('>H', index) + bytes(4) \
+                + u32(1 + len(params)) + bytes([result]) + params
             app = bytes([APP, REMOTE, 0, 0, 0, 0]) + payload[6:8] + u32(len(rpc)) + bytes(4)
             reply = app + rpc
             os.write(self.fd, phy(REP, ACK) + phy(REP, DATA, 0xffffffff, len(reply)) + reply)
