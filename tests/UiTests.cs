@@ -90,19 +90,47 @@ namespace Tests
             using (TileChain stand = new TileChain(3, usb))
             using (frmScanAndPickPort dlg = new frmScanAndPickPort())
             {
-                Exception failed = null;
-                dlg.Shown += (s, e) =>
-                {
-                    try { Drive(dlg, stand, usb); }
-                    catch (Exception ex) { failed = ex; dlg.DialogResult = DialogResult.Abort; }
-                };
-                DialogResult result = dlg.ShowDialog();
-                if (failed != null) throw new Exception("dialog: " + failed.Message, failed);
-                Assert.Equal(DialogResult.OK, result);
+                Assert.Equal(DialogResult.OK, ShowWhile(dlg, () => Drive(dlg, stand, usb)));
                 Assert.Equal(stand.PortName, dlg.SelectedPortName);
                 Assert.Contains("* osd=on", stand.Lines);
                 Assert.Contains("* auto.id=off", stand.Lines);
             }
+        }
+
+        [Fact]
+        public void M9_RefreshAfterAScanOrGlobalSendProbesTheAttachedTile()
+        {
+            ErrorReport.ShowMsgBox = false;
+            string usb = "/dev/ttyUSB" + (50 + new Random().Next(40));
+            using (TileChain stand = new TileChain(3, usb))
+            using (frmScanAndPickPort dlg = new frmScanAndPickPort())
+            {
+                ShowWhile(dlg, () =>
+                {
+                    Button refresh = Find<Button>(dlg, "btnRefreshPorts");
+                    Find<TextBox>(dlg, "txtPort").Text = stand.PortName;
+                    Find<Button>(dlg, "btnScanTiles").PerformClick();      // ends at address 6
+                    refresh.PerformClick();
+                    Assert.Contains(usb + " - #1 AD55", Find<ListBox>(dlg, "lstPorts").Items.Cast<string>());
+                    Find<Button>(dlg, "btnOSDoff").PerformClick();         // sent to "*"
+                    refresh.PerformClick();
+                    Assert.Contains(usb + " - #1 AD55", Find<ListBox>(dlg, "lstPorts").Items.Cast<string>());
+                    dlg.DialogResult = DialogResult.Cancel;
+                });
+            }
+        }
+
+        static DialogResult ShowWhile(Form dlg, Action drive)
+        {
+            Exception failed = null;
+            dlg.Shown += (s, e) =>
+            {
+                try { drive(); }
+                catch (Exception ex) { failed = ex; dlg.DialogResult = DialogResult.Abort; }
+            };
+            DialogResult result = dlg.ShowDialog();
+            if (failed != null) throw new Exception("dialog: " + failed.Message, failed);
+            return result;
         }
 
         static void Drive(frmScanAndPickPort dlg, TileChain stand, string usb)

@@ -129,6 +129,21 @@ namespace Tests
             Assert.Empty(File.ReadAllLines(path));
         }
 
+        [Fact]
+        public void V2_ForceReadFindsTheFileTheStoreCreated()
+        {
+            string path = Path.Combine(Ui.TempDir().FullName, "new.csv");
+            CSVFile f = new CSVFile(new FileInfo(path));
+            f.Add("a", "1");
+            f.Add("b", "2");
+            f.ForceRead();
+            Assert.Equal(new[] { "a", "b" }, Enumerable.Range(0, f.LineCount).Select(i => f[i][0]));
+            f.Add("c", "3");
+            f.RemoveAt(0);
+            f.Commit();
+            Assert.Equal(new[] { "b", "c" }, Items(path).Select(i => i[0]));
+        }
+
         static List<string[]> Items(string path)
         {
             CSVArray a = new CSVArray(path, DateTime.MinValue);

@@ -254,6 +254,7 @@ namespace MosaicDesigner
          try
          {
             chain.PortName = portName;
+            chain.Addr = null;// probe the directly attached tile, whatever a scan or global send left
             string s = ProbeTile();
             if (!string.IsNullOrEmpty(s))
             {

@@ -336,6 +336,7 @@ namespace Veltevan
         protected void SetFileInfo(FileInfo info)
         {
             m_FileInfo = info;
+            m_FileInfo.Refresh();// a FileInfo keeps what it read first; see the file as it is now
             // The file is read with its last write time as the timestamp for lines that have no
             // leading date.
             if (m_FileInfo.Exists)// if this file already exists
