@@ -11,7 +11,7 @@ It speaks the two protocols the code uses, worked out from what the code sends:
   replies "<name>=<value>" from the tile's state, "<name>=<value>" sets it and replies it; the Matrix
   ("OP <id> <param>=<value>") and DHD ("(<KEY>=<value>)") lines set values the same way;
 - the SOI binary protocol (SOI_UART_Protocol): connect and disconnect, and the remote calls on the
-  first tile's drives, held in memory.
+  first tile's drives, held in memory; a request past the payload limit it signs on with is refused.
 Every line received (and each SOI call) is appended to the log file.
 
 usage: tilechain.py --tiles N --log FILE PORTNAME [PORTNAME ...]
@@ -25,8 +25,8 @@ import sys
 import tty
 
 # SOI protocol bytes and remote call numbers, as SOI_UART_Protocol sends them
-REQ, REP, APP, RPC_REP, REMOTE = ord('S'), ord('s'), ord('T'), ord('p'), ord('P')
-DATA, ACK, CONNECT, ACK_CONNECT, DISCONNECT, ACK_DISCONNECT = b'AaCcDd'
+REQ, REP, APP_REP, RPC_REP, REMOTE = ord('S'), ord('s'), ord('t'), ord('p'), ord('P')
+DATA, ACK, NAK, CONNECT, ACK_CONNECT, DISCONNECT, ACK_DISCONNECT = b'AanCcDd'
 SET_PROTOCOL, DRIVE_COUNT, DRIVE_INFO, DRIVE_SIZE, DRIVE_FREE = 0x0A28, 6, 7, 29, 30
 FILE_OP, FILE_DELETE, FILE_CREATE, FILE_CLOSE = 45, 36, 43, 44
 DIR_COUNT, DIR_ITEM, UPDATE_FIRMWARE, MAKE_RAM_DRIVE, REMOVE_RAM_DRIVE = 13, 14, 48, 66, 67
@@ -63,7 +63,7 @@ class Device:
         self.protocol = None
         self.firmware = None
         # sign-on values: retry limit, receive timer, response timer, mode bits, payload limit
-        self.sign_on = (3, 2, 5, 1, 1024)
+        self.sign_on = (3, 2, 5, 1, 256)
 
     @staticmethod
     def split_path(path):
@@ -239,6 +239,9 @@ class Chain:
         elif control == DISCONNECT:
             self.note('SOI disconnect')
             os.write(self.fd, phy(REP, ACK_DISCONNECT))
+        elif control == DATA and size > self.device.sign_on[4]:
+            self.note('SOI payload of %d bytes refused' % size)   # past the limit it signed on with
+            os.write(self.fd, phy(REP, NAK))
         elif control == DATA:
             payload = b[16:16 + size]                       # APP header, RPC header, arguments
             index = struct.unpack_from('>H', payload, 18)[0]
@@ -246,7 +249,7 @@ class Chain:
             result, params = self.device.call(index, payload[28:])
             rpc = bytes([RPC_REP, payload[17]]) + struct.pack('>H', index) + bytes(4) \
                 + u32(1 + len(params)) + bytes([result]) + params
-            app = bytes([APP, REMOTE, 0, 0, 0, 0]) + payload[6:8] + u32(len(rpc)) + bytes(4)
+            app = bytes([APP_REP, REMOTE, 0, 0, 0, 0]) + payload[6:8] + u32(len(rpc)) + bytes(4)
             reply = app + rpc
             os.write(self.fd, phy(REP, ACK) + phy(REP, DATA, 0xffffffff, len(reply)) + reply)
         # the host's acknowledgement of a reply ('s' 'a') is read and dropped

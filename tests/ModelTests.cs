@@ -183,6 +183,9 @@ namespace Tests
             Assert.Equal(3, d.TilesGetBounds(out x, out y, out w, out h));
             Assert.Equal((6000 - w) / 2, x, 1);
             Assert.Equal((2000 - H) / 2, y, 1);
+            PointF moved; SnapList mx, my;
+            d.Grid.Snap(x + 2.7f + 30, 5000, out moved, out mx, out my);   // the grid follows the tiles
+            Assert.Equal(x + 2.7f, moved.X, 2);
 
             Assert.True(d.FitContentAroundTiles());                  // fills: 16:9 over a wide design
             Assert.Equal(w, d.Content.mmSize.Width, 1);
@@ -203,6 +206,10 @@ namespace Tests
             Assert.Equal(new[] { a, b, c }, boxes.Values.Select(r => r.SourceTile));
             Assert.Equal((3300 + W - 3 * W) / 2, step, 1);
             Assert.Equal(3300 + W, sel.mmSize.Width, 1);
+            MosaicDesign column = Designs.New(v, false, Designs.NewTile(0, 0), Designs.NewTile(0, 800), Designs.NewTile(0, 1600));
+            column.DoSelectAll();
+            column.ComputeSchmear(out boxes, out sel, out step, false);   // three boxes on one left edge
+            Assert.Equal(column.m_Tiles, boxes.Values.Select(r => r.SourceTile));
 
             // b and c grouped: one box for the group, moved as one
             int g = Group.Alloc();
@@ -233,6 +240,11 @@ namespace Tests
             snap.Grid.Snap(1240, 0, out to, out sx, out sy);
             Assert.Equal(1232.3f, to.X, 2);
             Assert.False(snap.Grid.Snap(3000, 3000, out to, out sx, out sy));
+            SnapListIndex lone = new SnapListIndex();
+            lone.AddPoint(new SnapPoint(a, RectAnchor.UpLeft), 0);
+            float at; SnapList hit;
+            Assert.True(lone.Snap(10, 10, out at, out hit));         // its one key right at the window's lower edge
+            Assert.Equal(0, at);
 
             // a portrait tile turns about its upper-left corner
             Tile rt = Designs.NewTile(0, 0, "9", 90);

@@ -242,8 +242,8 @@ namespace Tests
                 Assert.True(SOI_UART_Protocol.Connect(com));
                 Assert.Equal(new byte[] { 3, 2, 5, 1 }, new[] { SOI_UART_Protocol.CNXN_RetryLimit, SOI_UART_Protocol.CNXN_RecvTimer,
                     SOI_UART_Protocol.CNXN_RespTimer, SOI_UART_Protocol.CNXN_ModeBits });
-                Assert.Equal(1024u, SOI_UART_Protocol.MAX_PAYLOAD_SIZE);
-                Assert.Equal(976u, SOI_UART_Protocol.MAX_FILE_OP_DATA);   // 1024 - 16 - 12 - 17, to a multiple of 8
+                Assert.Equal(256u, SOI_UART_Protocol.MAX_PAYLOAD_SIZE);
+                Assert.Equal(200u, SOI_UART_Protocol.MAX_FILE_OP_DATA);   // 256 - 16 - 12 - 21, to a multiple of 8
                 Assert.True(SOI_UART_Protocol.SetProtocolMosaic(com));
 
                 Assert.Equal(1, SOI_UART_Protocol.GetDriveCount(com));
@@ -258,7 +258,7 @@ namespace Tests
                 for (uint at = 0; at < data.Length; at += block)
                 {
                     uint n = Math.Min(block, (uint)data.Length - at);
-                    Assert.True(SOI_UART_Protocol.FileWrite(com, h, at, data.Skip((int)at).Take((int)n).ToArray(), n));
+                    Assert.True(SOI_UART_Protocol.FileWrite(com, h, at, data.Skip((int)at).Take((int)n).ToArray(), n));   // within the device's limit
                 }
                 Assert.True(SOI_UART_Protocol.FileClose(com, h));
                 Assert.Equal(1, SOI_UART_Protocol.GetDirCount(com, "C:"));

@@ -35,6 +35,10 @@ namespace Tests
                 HoverControl uc = new HoverControl { Dock = DockStyle.Fill };
                 f.Controls.Add(uc);
                 f.Show();
+                ErrorReport.ShowMsgBox = false;
+                int errors = ErrorReport.ErrorLog.LineCount;
+                uc.Hover(10, 10);                                      // no design yet: nothing to find
+                Assert.Equal(errors, ErrorReport.ErrorLog.LineCount);
                 uc.InitDesign(ad55, 0);
                 RectangleF r = uc.FirstTile.GetBounds();
                 // viewport 600 x (400 - 14 - 16); a 10% margin of its height each side of the wider side

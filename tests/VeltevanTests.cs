@@ -53,6 +53,10 @@ namespace Tests
             other.Add("x"); other.Add("y");
             csv.Append(other);
             Assert.Equal(new[] { "end", "x", "y" }, Enumerable.Range(20, 3).Select(i => csv[i][0]));
+            ErrorReport.ShowMsgBox = false;
+            csv.Append(csv);                                       // a table doubled
+            Assert.Equal(46, csv.LineCount);
+            Assert.Equal(new[] { "y", "upd", "y" }, new[] { 22, 23, 45 }.Select(i => csv[i][0]));
             csv.Clear();
             Assert.Equal(0, csv.LineCount);
         }

@@ -126,6 +126,7 @@ namespace MosaicDesigner {
                     foreach (Tile t in m_Tiles) {
                         t.MoveByOffsetMm(dx, dy);
                     }
+                    DoRebuildSnapGrid();
 
                     // Inflate takes meters, unlike the millimetre values used above it.
                     if (FitContentAroundTiles())
@@ -288,7 +289,8 @@ namespace MosaicDesigner {
         /// chosen axis, and the even spacing that would fill the selection's extent.
         /// </summary>
         public void ComputeSchmear(out SortedList<float, BoundsRect> boxes, out BoundsRect selectionBounds, out float schmearStep, bool bVertical) {
-            boxes = new SortedList<float, BoundsRect>(10);
+            // Equal leading edges never compare equal, so boxes on one edge each keep their place.
+            boxes = new SortedList<float, BoundsRect>(10, Comparer<float>.Create((a, b) => a > b ? 1 : -1));
             Dictionary<int, BoundsRect> groupBoxes = new Dictionary<int, BoundsRect>();
             selectionBounds = null;
             float combinedTileWidth = 0;
@@ -301,8 +303,7 @@ namespace MosaicDesigner {
                     // per group, so a group moves as a single unit.
                     if (t.GroupID == 0) {
                         BoundsRect r = new BoundsRect(t);
-                        // Boxes are keyed by their leading edge; two boxes starting at exactly the
-                        // same coordinate make SortedList.Add throw a duplicate-key exception.
+                        // Boxes are keyed by their leading edge.
                         boxes.Add(bVertical ? r.mmLocation.Y : r.mmLocation.X, r);
                         combinedTileWidth += r.mmSize.Width;
                         combinedTileHeight += r.mmSize.Height;
@@ -390,6 +391,8 @@ namespace MosaicDesigner {
                     // opaque.
                     dst.MakeTransparent(Color.White);
                     dst.Save(info.FullName, ImageFormat.Png);
+                    g.Dispose();
+                    dst.Dispose();
                 }
                 else if (info.Extension.ToUpper() == ".SVG") {
                     WriteToSVG(info.FullName);

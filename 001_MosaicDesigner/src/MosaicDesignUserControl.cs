@@ -328,6 +328,7 @@ namespace MosaicDesigner
     {
       try
       {
+        if (m_Design == null) return; // Nothing to hover over or drag before InitDesign...
         Point Loc = e.Location;
 
         // The names say px but the values are mm work coordinates. They are used only for finding

@@ -59,11 +59,12 @@ namespace MosaicDesigner
 		{	// point is in px
 			try
 			{
-				System.Drawing.Drawing2D.GraphicsPath gp =
-					new System.Drawing.Drawing2D.GraphicsPath();
-
-				gp.AddPolygon(pxCorners);
-				return gp.IsVisible(loc);
+				using (System.Drawing.Drawing2D.GraphicsPath gp =
+					new System.Drawing.Drawing2D.GraphicsPath())
+				{
+					gp.AddPolygon(pxCorners);
+					return gp.IsVisible(loc);
+				}
 			}
 			catch {}
 			return false;
@@ -307,12 +308,13 @@ namespace MosaicDesigner
 		{
 			try
 			{
-				System.Drawing.Drawing2D.GraphicsPath gp =
-					new System.Drawing.Drawing2D.GraphicsPath();
-
-				gp.AddPolygon(pxCorners);
-				Region region = new Region(gp);
-				return region.IsVisible(pxRect);
+				using (System.Drawing.Drawing2D.GraphicsPath gp =
+					new System.Drawing.Drawing2D.GraphicsPath())
+				{
+					gp.AddPolygon(pxCorners);
+					using (Region region = new Region(gp))
+						return region.IsVisible(pxRect);
+				}
 			}
 			catch {}
 			return false;
@@ -423,8 +425,8 @@ namespace MosaicDesigner
 			// Multiplying by 256 and clamping keeps alpha in 0..255, so 0.5 gives 128 and 1.0 is
 			// clamped to 255.
 			int alpha = Math.Max(0, Math.Min(255, (int)(percentOpacity*256d)));
-			Brush fill = new SolidBrush(Color.FromArgb(alpha, fillColor));
-			g.FillPolygon(fill, pxCorners);
+			using (Brush fill = new SolidBrush(Color.FromArgb(alpha, fillColor)))
+				g.FillPolygon(fill, pxCorners);
 		}
 
 		protected virtual void Render()
@@ -552,6 +554,7 @@ namespace MosaicDesigner
 				gp.AddPolygon(pxCorners);
 				// The four-pixel margin makes sure the pen width of the outline is also repainted.
 				target = RectangleF.Inflate(gp.GetBounds(), 4f, 4f);
+				gp.Dispose();
 
 				Rectangle updateRect = new Rectangle();
 				updateRect.X = (int)Math.Round(target.X, MidpointRounding.AwayFromZero);
@@ -573,11 +576,12 @@ namespace MosaicDesigner
 		}
 		public RectangleF GetBounds()
 		{
-			System.Drawing.Drawing2D.GraphicsPath gp =
-				new System.Drawing.Drawing2D.GraphicsPath();
-
-			gp.AddPolygon(pxCorners);
-			return gp.GetBounds();
+			using (System.Drawing.Drawing2D.GraphicsPath gp =
+				new System.Drawing.Drawing2D.GraphicsPath())
+			{
+				gp.AddPolygon(pxCorners);
+				return gp.GetBounds();
+			}
 		}
 		public bool Visible
 		{

@@ -181,7 +181,7 @@ namespace MosaicDesigner
 					// later call and every port.
 					MAX_PAYLOAD_SIZE = SwapToUInt32(rsp, 8);
 					// Room left for file data in one write. Example: 256 - 16 (APP) - 12 (RPC) -
-					// 17 (fixed file-op args) = 211, rounded down to a multiple of 8 gives 208.
+					// 21 (fixed file-op args) = 207, rounded down to a multiple of 8 gives 200.
 					MAX_FILE_OP_DATA = MAX_PAYLOAD_SIZE - AppHeader.DataOffset - MIN_RPC_PAYLOAD_SIZE
 									 - RPC.FileOpFixedArgsSize;
 					MAX_FILE_OP_DATA -= (MAX_FILE_OP_DATA % 8); //sector-align
@@ -691,9 +691,9 @@ namespace MosaicDesigner
 			{
 				get
 				{
-					// Accepts ProtocolID 'T' with the remote-calling type and at least a 12-byte
+					// Accepts ProtocolID 't' with the remote-calling type and at least a 12-byte
 					// RPC header.
-					return (protAppRequest == ProtocolID) && (AppType == typeRemoteCalling)
+					return (protAppReply == ProtocolID) && (AppType == typeRemoteCalling)
 							&& (PayloadSize >= MIN_RPC_PAYLOAD_SIZE);
 				}
 			}
@@ -861,7 +861,7 @@ namespace MosaicDesigner
 			public const UInt32 FS_FHO_CALC_REAL_SIZE = 0x0010; // truncate to the end-of-data mark		 
 			public const UInt32 FS_FHO_CLEAN = 0x0020; // write a whole cluster of zeroes
 			public const UInt32 OPT_CREATE_FILE = 0x0002;
-			public const UInt32 FileOpFixedArgsSize = 17;
+			public const UInt32 FileOpFixedArgsSize = 21;
 			#endregion RPC class protocol-parameter definitions
 			#region Instance
 			public Byte ProtocolID;
@@ -968,9 +968,9 @@ namespace MosaicDesigner
 			public byte[] FormatFileOpRequest(byte op, UInt32 owner, UInt32 handle, UInt32 offset
 											 , UInt32 cbData, byte[] data)
 			{
-				// 17 fixed bytes plus the second 4-byte count give the 21-byte lead before the
-				// data. Example: cbData 208 gives 229 argument bytes.
-				uint szArgs = FileOpFixedArgsSize + cbData + 4; //pack_ubyte[cbData] pack_uint32(0)
+				// The fixed bytes end with the second 4-byte count, the 21-byte lead before the
+				// data. Example: cbData 200 gives 221 argument bytes.
+				uint szArgs = FileOpFixedArgsSize + cbData; //pack_ubyte[cbData]
 				byte[] request = NewRequest(szArgs);
 				request[ArgsOffset] = op;
 				SwapUIntToBytes(request, ArgsOffset + 1, owner);

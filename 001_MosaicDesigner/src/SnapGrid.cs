@@ -194,7 +194,7 @@ namespace MosaicDesigner
 
         // Both ends must be checked on their own, and the nearer wins ties toward iMin, so two far
         // or empty ends never give a false snap.
-        if (n == 2)
+        else if (n == 2)
         {
           float diffMin = Math.Abs(fromLoc - minEnd);
           float diffMax = Math.Abs(fromLoc - maxEnd);

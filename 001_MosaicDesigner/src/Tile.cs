@@ -178,7 +178,7 @@ namespace MosaicDesigner
 			Region saveClip = g.Clip;
 
 			// intersect _activeArea with the content to make a clip region to paint
-			Region clip = g.Clip.Clone();
+			Region clip = saveClip.Clone();
 			Drawing2D.GraphicsPath gpActive = new Drawing2D.GraphicsPath();
 			gpActive.AddPolygon(_activeArea.pxCorners);
 			clip.Intersect(gpActive);
@@ -191,6 +191,9 @@ namespace MosaicDesigner
 				content.PaintImageForTiles(g);
 				g.Clip = saveClip;
 			}
+			gpActive.Dispose();
+			clip.Dispose();
+			saveClip.Dispose();
 		}
 
 		public void Paint(ContentProjection content, Graphics g)

@@ -463,8 +463,8 @@ CSV objects may contain differing numbers of items.
                     if (ext < m_nBatchSize) ext = m_nBatchSize;
                     Array.Resize(ref m_Lines, m_Lines.GetUpperBound(0) + ext + 1);
                 }
-                int n = 0;
-                for (n = 0; n <= csv.LineCount-1; n++)
+                int n = 0, nAppend = csv.LineCount; // counted once, so a table can append itself
+                for (n = 0; n <= nAppend-1; n++)
                 {
                     m_Lines[m_nLines].timestamp = csv[n].timestamp;
                     m_Lines[m_nLines].items     = csv[n].items;

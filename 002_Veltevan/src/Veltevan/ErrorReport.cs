@@ -35,8 +35,8 @@ namespace Veltevan
 				{
 					static_ReportErr_s_bRecursing = true;
 					// Exceptions are logged with error number 0.
-					ErrorLog.Add(0.ToString(), src, ex.Message);
-					static_ReportErr_s_bRecursing = false;
+					try { ErrorLog.Add(0.ToString(), src, ex.Message); }
+					finally { static_ReportErr_s_bRecursing = false; }
 				}
 			}catch{}
 		}
@@ -58,10 +58,8 @@ namespace Veltevan
 				if (!static_ReportErr_s_bRecursing)
 				{ // make sure no endless looping on attempted log
 					static_ReportErr_s_bRecursing = true;
-					// If Add throws, the catch below leaves the flag set, and no later error is
-					// ever logged.
-					ErrorLog.Add(errNum.ToString(), src, errDesc);
-					static_ReportErr_s_bRecursing = false;
+					try { ErrorLog.Add(errNum.ToString(), src, errDesc); }
+					finally { static_ReportErr_s_bRecursing = false; }
 				}
 			}catch{}
 		}
