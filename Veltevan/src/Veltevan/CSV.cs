@@ -345,7 +345,7 @@ CSV objects may contain differing numbers of items.
                         idxCSV = i + 1;
                         sLine = sLine.Substring(idxCSV);
                     }
-                    char[] sepChars = {','};;
+                    char[] sepChars = {','};
                     AddLineItems(sLine.Split(sepChars), dt);
                     return true;
                 }

@@ -30,7 +30,7 @@ namespace Veltevan
 	        m_port.ReadBufferSize  = 4096;
 	        m_port.ReadTimeout     = 1000;
 	        // Writes block until sent, while reads give up after one second.
-	        m_port.WriteTimeout    = -1;           // i.e. System.IO.Ports.SerialPort.InfiniteTimeout
+	        m_port.WriteTimeout    = SerialPort.InfiniteTimeout;
         }
         // .................................................................................
         public int BytesReadyToRead

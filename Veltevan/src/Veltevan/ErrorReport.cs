@@ -31,17 +31,17 @@ namespace Veltevan
 					System.Windows.Forms.MessageBox.Show("ERROR: " + "\r\nSRC: " + src + "\r\nDESC: " + ex.Message + "\r\n" + ex.StackTrace, "ReportException", System.Windows.Forms.MessageBoxButtons.OK);
 				}
 				//================
-				if (!static_ReportErr_s_bRecursing)
+				if (!s_bRecursing)
 				{
-					static_ReportErr_s_bRecursing = true;
+					s_bRecursing = true;
 					// Exceptions are logged with error number 0.
-					try { ErrorLog.Add(0.ToString(), src, ex.Message); }
-					finally { static_ReportErr_s_bRecursing = false; }
+					try { ErrorLog.Add("0", src, ex.Message); }
+					finally { s_bRecursing = false; }
 				}
 			}catch{}
 		}
 		// =============================================================================
-		private static bool  static_ReportErr_s_bRecursing;	// flag -- will be TRUE only when in a recusive ReportErr call
+		private static bool  s_bRecursing;	// flag -- will be TRUE only when in a recursive ReportErr call
 		/// <summary>
 		/// Reports an error by message box and error log entry
 		/// </summary>
@@ -55,11 +55,11 @@ namespace Veltevan
 					System.Windows.Forms.MessageBox.Show("ERR: " + System.Convert.ToString(errNum) + "\r\nSRC: " + src + "\r\nDESC: " + errDesc, "ReportErr", System.Windows.Forms.MessageBoxButtons.OK);
 				}
 				//================
-				if (!static_ReportErr_s_bRecursing)
+				if (!s_bRecursing)
 				{ // make sure no endless looping on attempted log
-					static_ReportErr_s_bRecursing = true;
+					s_bRecursing = true;
 					try { ErrorLog.Add(errNum.ToString(), src, errDesc); }
-					finally { static_ReportErr_s_bRecursing = false; }
+					finally { s_bRecursing = false; }
 				}
 			}catch{}
 		}

@@ -13,7 +13,7 @@ namespace Veltevan
     public class Log : CSVFile
     {
         //=================================================================================
-        #region Contructors 
+        #region Constructors 
 
         public Log() { }
         /// <summary>
@@ -51,8 +51,6 @@ namespace Veltevan
         {
             try
             {
-                Assembly ProgramAssembly = null;
-                AssemblyName ProgramAssemblyName = null;
                 Assembly[] AssemblyList = AppDomain.CurrentDomain.GetAssemblies();
 
                 // The startup row's layout is what CheckApplicationVersion searches for in a
@@ -62,14 +60,13 @@ namespace Veltevan
 
                 foreach (Assembly LibraryAssembly in AssemblyList)
                 {
-                    ProgramAssembly = LibraryAssembly;
-                    ProgramAssemblyName = ProgramAssembly.GetName();
+                    AssemblyName LibraryAssemblyName = LibraryAssembly.GetName();
 
                     // Only assemblies whose name contains "Library" are logged, so framework
                     // assemblies stay out of the log.
-                    if (ProgramAssemblyName.Name.Contains("Library"))
+                    if (LibraryAssemblyName.Name.Contains("Library"))
                     {
-                        AppInfoData = new String[3] { "Library:", ProgramAssemblyName.Name, ProgramAssemblyName.Version.ToString() };
+                        AppInfoData = new String[3] { "Library:", LibraryAssemblyName.Name, LibraryAssemblyName.Version.ToString() };
                         Add(AppInfoData);
                     }
                 }

@@ -41,7 +41,7 @@ namespace Veltevan
                 bLogMsg = true;
                 // Post-increment: the first Status after StartRun reports 0, then 1, and so on. It
                 // runs on the worker thread without locking.
-                nDone = (wt.nDone)++;
+                nDone = wt.nDone++;
                 nTotal = wt.nTotal;
             }
         }
