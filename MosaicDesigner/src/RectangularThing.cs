@@ -82,8 +82,8 @@ namespace MosaicDesigner
 			pxAnchor = new PointF(0f, 0f);
 			PointF mmAnchorLoc;
 			GetAnchorMm(which, out mmAnchorLoc);
-			pxAnchor.X = (float)s_View.MmToPixelsWorkX(mmAnchorLoc.X, 0f);
-			pxAnchor.Y = (float)s_View.MmToPixelsWorkY(mmAnchorLoc.Y, 0f);
+			pxAnchor.X = s_View.MmToPixelsWorkX(mmAnchorLoc.X, 0f);
+			pxAnchor.Y = s_View.MmToPixelsWorkY(mmAnchorLoc.Y, 0f);
 		}
 		public void GetAnchorMm(RectAnchor which, out PointF mmAnchor)
 		{
@@ -106,10 +106,10 @@ namespace MosaicDesigner
 		}
 		public static RectAnchor NextAnchor(RectAnchor afterAnchor)
 		{
-			// This steps through the anchors in order and wraps to Center once the value passes 9,
-			// so it relies on the order of the RectAnchor values.
+			// This steps through the anchors in order and wraps to Center once the value passes
+			// LastCorner, so it relies on the order of the RectAnchor values.
 			int x = ((int)afterAnchor) + 1;
-			if (x > 9)
+			if (x > (int)RectAnchor.LastCorner)
 				return RectAnchor.Center;
 			return (RectAnchor)x;
 		}
@@ -129,37 +129,37 @@ namespace MosaicDesigner
 				// 5 or y > 15 select edges, and the middle half picks Center.
 				float mmCellWidth = m_mmSize.Width/4;
 				float mmCellHeight = m_mmSize.Height/4;
-				float x = this.m_mmLocation.X+mmCellWidth;
-				float y = this.m_mmLocation.Y+mmCellHeight;
-				if (mmUseLoc.X < x)
+				float lx = this.m_mmLocation.X+mmCellWidth;
+				float ly = this.m_mmLocation.Y+mmCellHeight;
+				if (mmUseLoc.X < lx)
 				{
-					if (mmUseLoc.Y < y)
+					if (mmUseLoc.Y < ly)
 						return RectAnchor.UpLeft;
-					float gx = this.m_mmLocation.Y + m_mmSize.Height - mmCellHeight;
-					if (mmUseLoc.Y > gx)
+					float gy = this.m_mmLocation.Y + m_mmSize.Height - mmCellHeight;
+					if (mmUseLoc.Y > gy)
 						return RectAnchor.DownLeft;
 					return RectAnchor.LeftCtr;
 				}
-				float gx1 = this.m_mmLocation.X + m_mmSize.Width - mmCellWidth;
-				if (mmUseLoc.X > gx1)
+				float gx = this.m_mmLocation.X + m_mmSize.Width - mmCellWidth;
+				if (mmUseLoc.X > gx)
 				{
-					if (mmUseLoc.Y < y)
+					if (mmUseLoc.Y < ly)
 						return RectAnchor.UpRight;
-					float gx = this.m_mmLocation.Y + m_mmSize.Height - mmCellHeight;
-					if (mmUseLoc.Y > gx)
+					float gy = this.m_mmLocation.Y + m_mmSize.Height - mmCellHeight;
+					if (mmUseLoc.Y > gy)
 						return RectAnchor.DownRight;
 					return RectAnchor.RightCtr;
 				}
-				if (mmUseLoc.Y < y)
+				if (mmUseLoc.Y < ly)
 					return RectAnchor.UpMid;
-				float gy = this.m_mmLocation.Y + m_mmSize.Height - mmCellHeight;
-				if (mmUseLoc.Y > gy)
+				float gyMid = this.m_mmLocation.Y + m_mmSize.Height - mmCellHeight;
+				if (mmUseLoc.Y > gyMid)
 					return RectAnchor.DownMid;
 				return RectAnchor.Center;
 			}
-			catch (Exception x1)
+			catch (Exception x)
 			{
-				ErrorReport.ReportException(x1, "PickAnchorByQuarters");
+				ErrorReport.ReportException(x, "PickAnchorByQuarters");
 			}
 			return RectAnchor.Invalid;
 		}
@@ -281,21 +281,21 @@ namespace MosaicDesigner
 					PointF ctr;
 					GetAnchorMm(RectAnchor.Center, out ctr);
 
-					SizeF mmIncr = new SizeF();
-					mmIncr.Width  = m_mmSize.Width  * (1+percentIncrement);
-					mmIncr.Height = m_mmSize.Height * (1+percentIncrement);
+					SizeF mmNewSize = new SizeF();
+					mmNewSize.Width  = m_mmSize.Width  * (1+percentIncrement);
+					mmNewSize.Height = m_mmSize.Height * (1+percentIncrement);
 						// the loc must be adjusted by half the change because loc refers to UpLeft
-					PointF mmDownLeft = new PointF();
-					mmDownLeft.X = ctr.X - mmIncr.Width /2;
-					mmDownLeft.Y = ctr.Y - mmIncr.Height/2;
+					PointF mmUpLeft = new PointF();
+					mmUpLeft.X = ctr.X - mmNewSize.Width /2;
+					mmUpLeft.Y = ctr.Y - mmNewSize.Height/2;
 					if (Rotated)
 					{
 						// The new upper-left corner is turned about the centre, so the centre
 						// stays fixed on a rotated rectangle.
-						Trig.RotatePoint(ref mmDownLeft, m_degRotation, ctr);
+						Trig.RotatePoint(ref mmUpLeft, m_degRotation, ctr);
 					}
-					SetLocation(mmDownLeft);
-					SetSize(mmIncr);
+					SetLocation(mmUpLeft);
+					SetSize(mmNewSize);
 					Render();
 				}
 			}
@@ -334,12 +334,12 @@ namespace MosaicDesigner
 			int pxDXint = (int)Math.Round(pxDx, MidpointRounding.AwayFromZero);
 			int pxDYint = (int)Math.Round(pxDy, MidpointRounding.AwayFromZero);
 
-			float mmDx = (float)s_View.PixelsToMetersSize(pxDXint);  // do not depend on resolution
-			float mmDy = (float)s_View.PixelsToMetersSize(pxDYint);
+			float metersDx = s_View.PixelsToMetersSize(pxDXint);  // do not depend on resolution
+			float metersDy = s_View.PixelsToMetersSize(pxDYint);
 			// PixelsToMetersSize returns metres, and multiplying by 1000 gives the millimetres
 			// held in m_mmLocation.
-			SetLocation(this.m_mmLocation.X + (mmDx*1000f), 
-				        this.m_mmLocation.Y + (mmDy*1000f));
+			SetLocation(this.m_mmLocation.X + (metersDx*1000f),
+				        this.m_mmLocation.Y + (metersDy*1000f));
 			Render();
 		}
 		public void MoveTo(float pxWorkX, float pxWorkY)
@@ -489,23 +489,23 @@ namespace MosaicDesigner
 			GetAnchorMm(RectAnchor.Center, out ctr);
 			float mmRadius = Trig.Distance(mmPt, ctr);
 			PointF vector;	// relative to center
-			PointF ref_;	// unrotated cartesian reference location, relative to location
-			GetAnchorMmUnrotated(RectAnchor.Center, out ref_);
-			double dy = (double)(m_mmLocation.Y - ref_.Y);
-			double dx = (double)(m_mmLocation.X - ref_.X);
+			PointF ctrUnrotated;	// unrotated cartesian reference location, relative to location
+			GetAnchorMmUnrotated(RectAnchor.Center, out ctrUnrotated);
+			double dy = m_mmLocation.Y - ctrUnrotated.Y;
+			double dx = m_mmLocation.X - ctrUnrotated.X;
 			double polarCartesianAngle = Math.Atan2(dy, dx);
 			Trig.PolarToCartesian(polarCartesianAngle, mmRadius, out vector);
-			PointF newDownLeftLoc = new PointF();
-			newDownLeftLoc.X = ref_.X + vector.X;	// assume no rotation
-			newDownLeftLoc.Y = ref_.Y + vector.Y;
-			PointF newLoc = newDownLeftLoc;
+			PointF newUpLeftLoc = new PointF();
+			newUpLeftLoc.X = ctrUnrotated.X + vector.X;	// assume no rotation
+			newUpLeftLoc.Y = ctrUnrotated.Y + vector.Y;
+			PointF newLoc = newUpLeftLoc;
 			Trig.RotatePoint(ref newLoc, m_degRotation, m_mmLocation);
 			// The new size is twice the offset from the centre to the new corner, which keeps the
 			// centre where it was.
-			float dx2 = 2 * (ref_.X - newDownLeftLoc.X);
-			float dy2 = 2 * (ref_.Y - newDownLeftLoc.Y);
+			float newWidth = 2 * (ctrUnrotated.X - newUpLeftLoc.X);
+			float newHeight = 2 * (ctrUnrotated.Y - newUpLeftLoc.Y);
 			SetLocation(newLoc);
-			SetSize(dx2, dy2);
+			SetSize(newWidth, newHeight);
 			Render();
 		}
 		

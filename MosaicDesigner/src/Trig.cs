@@ -17,8 +17,7 @@ namespace MosaicDesigner
 		{
 			double sqX = (pt2.X - pt1.X) * (pt2.X - pt1.X);
 			double sqY = (pt2.Y - pt1.Y) * (pt2.Y - pt1.Y);
-			double sqSum = Math.Sqrt(sqX + sqY);
-			return (float) sqSum;
+			return (float)Math.Sqrt(sqX + sqY);
 		}
 
 		public static void PolarToCartesian(double theta, float r, out PointF pt)
