@@ -9,8 +9,8 @@ namespace MosaicDesigner
     public class BoundsRect : RectangularThing
     {
         /// <summary>
-        /// Box for a single ungrouped tile; GroupID stays 0, so the moves below shift only
-        /// SourceTile.
+        /// Box for a single ungrouped tile; GroupID stays Group.INVALID, so the moves below shift
+        /// only SourceTile.
         /// </summary>
         public BoundsRect(Tile t) 
         {
@@ -38,7 +38,7 @@ namespace MosaicDesigner
             SetView(t.View);
         }
 
-        public int GroupID = 0;
+        public int GroupID = Group.INVALID;
         public List<Tile> GroupTiles = null;
         public Tile SourceTile = null;
 
@@ -106,11 +106,11 @@ namespace MosaicDesigner
         public void MoveLeft(float mmNewLeft)
         {
             float fDeltaX = mmNewLeft - m_mmLocation.X;
-            if (GroupID == 0 && SourceTile != null)
+            if (GroupID == Group.INVALID && SourceTile != null)
             {
                 SourceTile.MoveByOffsetMm(fDeltaX, 0);
             }
-            else if (GroupID != 0 && GroupTiles.Count > 0)
+            else if (GroupID != Group.INVALID && GroupTiles.Count > 0)
             {
                 foreach (Tile t in GroupTiles)
                 {
@@ -125,11 +125,11 @@ namespace MosaicDesigner
         public void MoveTop(float mmNewTop)
         {
             float fDeltaY = mmNewTop - m_mmLocation.Y;
-            if (GroupID == 0 && SourceTile != null)
+            if (GroupID == Group.INVALID && SourceTile != null)
             {
                 SourceTile.MoveByOffsetMm(0, fDeltaY);
             }
-            else if (GroupID != 0 && GroupTiles.Count > 0)
+            else if (GroupID != Group.INVALID && GroupTiles.Count > 0)
             {
                 foreach (Tile t in GroupTiles)
                 {

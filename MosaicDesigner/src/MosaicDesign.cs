@@ -119,18 +119,18 @@ namespace MosaicDesigner {
                     TilesGetBounds(out x, out y, out w, out h, false, false);
                     // Both sides are in millimetres. Example: a 4000 mm workspace with a 3000 mm
                     // wide design puts its left edge at 500 mm.
-                    float x_ = (this.mmWorkspaceWidth - w) / 2;
-                    float y_ = (this.mmWorkspaceHeight - h) / 2;
-                    float dx = x_ - x;
-                    float dy = y_ - y;
+                    float newX = (this.mmWorkspaceWidth - w) / 2;
+                    float newY = (this.mmWorkspaceHeight - h) / 2;
+                    float dx = newX - x;
+                    float dy = newY - y;
                     foreach (Tile t in m_Tiles) {
                         t.MoveByOffsetMm(dx, dy);
                     }
                     DoRebuildSnapGrid();
 
-                    // Inflate takes meters, unlike the millimetre values used above it.
+                    // Inflate takes a fraction of the size, unlike the millimetre values above it.
                     if (FitContentAroundTiles())
-                        Content.Inflate(0.020F);  // meters
+                        Content.Inflate(0.020F);  // 2% larger
                     return true;
                 }
             } catch (Exception exc) {
@@ -217,9 +217,8 @@ namespace MosaicDesigner {
             try {
                 System.Collections.ArrayList selectedTiles = new System.Collections.ArrayList();
                 foreach (Tile t in m_Tiles) {
-                    Tile t_ = t;
-                    if (t_.Selected) {
-                        selectedTiles.Add(t_);
+                    if (t.Selected) {
+                        selectedTiles.Add(t);
                     }
                 }
 
@@ -232,18 +231,16 @@ namespace MosaicDesigner {
                 this.RemoveSelectedTiles(selectedTiles.Count, false);
 
                 if (bMoveToFront) {
-                    foreach (object obj in selectedTiles) {
-                        Tile t_ = (Tile)obj;
-                        m_Tiles.AddLast(t_);
+                    foreach (Tile t in selectedTiles) {
+                        m_Tiles.AddLast(t);
                     }
                 } else {
                     // Each selected tile is inserted before the same original first node, so the
                     // moved tiles keep their relative order and all end up behind the unselected
                     // ones.
                     LinkedListNode<Tile> node = m_Tiles.First;
-                    foreach (object obj in selectedTiles) {
-                        Tile t_ = (Tile)obj;
-                        m_Tiles.AddBefore(node, t_);
+                    foreach (Tile t in selectedTiles) {
+                        m_Tiles.AddBefore(node, t);
                     }
                 }
 
@@ -265,16 +262,12 @@ namespace MosaicDesigner {
         //////////////////////////////////////////////////////////////////////////////////
         // Selection related:
         public Tile GetFocusedTile() {
-            Tile t;
-            
-            foreach (Tile tt in m_Tiles) {
-                t = tt;
+            foreach (Tile t in m_Tiles) {
                 if (t.Focused) return t;
             }
 
             // If no focused tiles, focus a selected tile:
-            foreach (Tile tt in m_Tiles) {
-                t = tt;
+            foreach (Tile t in m_Tiles) {
                 if (t.Selected) {
                     t.Focused = true;
                     t.Invalidate();
@@ -299,9 +292,9 @@ namespace MosaicDesigner {
                 if (t.Selected) {
                     if (selectionBounds == null) selectionBounds = new BoundsRect(t);
                     else selectionBounds.Grow(t);
-                    // GroupID 0 means ungrouped; each grouped tile instead grows one shared box
+                    // Group.INVALID means ungrouped; each grouped tile instead grows one shared box
                     // per group, so a group moves as a single unit.
-                    if (t.GroupID == 0) {
+                    if (t.GroupID == Group.INVALID) {
                         BoundsRect r = new BoundsRect(t);
                         // Boxes are keyed by their leading edge.
                         boxes.Add(bVertical ? r.mmLocation.Y : r.mmLocation.X, r);
@@ -310,7 +303,7 @@ namespace MosaicDesigner {
                     } else {
                         BoundsRect r;
                         if (groupBoxes.ContainsKey(t.GroupID)) {
-                            r = (groupBoxes[t.GroupID]);
+                            r = groupBoxes[t.GroupID];
                             r.AddGroupTile(t);
                         } else {
                             r = new BoundsRect(t.GroupID, t);
@@ -355,7 +348,7 @@ namespace MosaicDesigner {
                 if (t.Selected) {
                     if (selectionBounds == null) selectionBounds = new BoundsRect(t);
                     else selectionBounds.Grow(t);
-                    if (t.GroupID == 0) {
+                    if (t.GroupID == Group.INVALID) {
                         boxes.Add(new BoundsRect(t));
                     } else {
                         BoundsRect r;
@@ -408,8 +401,7 @@ namespace MosaicDesigner {
         // workhorses:
         private bool LoadImage(string filePath, out Image outImage, out string outPath) {
             try {
-                FileInfo info;
-                info = new FileInfo(filePath);
+                FileInfo info = new FileInfo(filePath);
 
                 if (!info.Exists) {
                     string path = s_OpeningMOXdir + "\\" + info.Name;
@@ -526,7 +518,7 @@ namespace MosaicDesigner {
         /////////////////////////////////////////////////////////
         // workhorses:
         private void ReadXML(XmlReader xr) {
-            int nGroupID = 0;
+            int nGroupID = Group.INVALID;
             while (xr.Read()) {
                 if (xr.NodeType == XmlNodeType.Element) {
                     if (xr.Name == "mosaic") {
@@ -620,7 +612,7 @@ namespace MosaicDesigner {
                     }
                 } else if (xr.NodeType == XmlNodeType.EndElement) {
                     if (xr.Name == "group") {
-                        nGroupID = 0;
+                        nGroupID = Group.INVALID;
                     }
                 }
             }
@@ -685,8 +677,8 @@ namespace MosaicDesigner {
                 float f = Utilities.str2sng(sGapMm);
                 // Any gap at or below 10.8 mm is raised to 10.8 mm, so the grid gap is never
                 // smaller than that.
-                if (f <= 10.8f)
-                    f = 10.8f; // applied to the snap grid
+                if (f <= SnapGrid.mmActiveToActiveGapDefault)
+                    f = SnapGrid.mmActiveToActiveGapDefault; // applied to the snap grid
 
                 if (this.SnapGridExists)
                     this.s_snapGrid.mmActiveToActiveGap = f;
@@ -737,8 +729,7 @@ namespace MosaicDesigner {
                 // returns an empty string, so callers cannot tell a missing reply from an empty
                 // one.
                 System.Threading.Thread.Sleep(200); // ms
-                string ret = com.ReadLine();
-                return ret;
+                return com.ReadLine();
             } catch {
                 return "";
             }
@@ -791,9 +782,9 @@ namespace MosaicDesigner {
                 try {
                     // The position is scaled to the unsigned 16-bit range, 65535, or to the signed
                     // range, 32767, for Matrix.
-                    float floatMax = (float)ushort.MaxValue;
+                    float floatMax = ushort.MaxValue;
                     if (m_Protocol == DisplayProtocol.Matrix)
-                        floatMax = (float)short.MaxValue;
+                        floatMax = short.MaxValue;
                     float aRot;
                     PointF ul;
                     if (s_Content.Rotated) {
@@ -865,7 +856,7 @@ namespace MosaicDesigner {
                             com = OpenComPort(nComPort);
                             ComPortWriteLine(com, "(AIA=0)");
                             ComPortWriteLine(com, "(TLX=" + x.ToString() + ")");
-                            ComPortWriteLine(com, "(TLY=" + (y).ToString() + ")");
+                            ComPortWriteLine(com, "(TLY=" + y.ToString() + ")");
                             ComPortWriteLine(com, "(TRX=" + w.ToString() + ")");
                             ComPortWriteLine(com, "(BRX=" + a.ToString() + ")");
                             ComPortWriteLine(com, "(AIA=1)");
@@ -948,8 +939,7 @@ namespace MosaicDesigner {
 
         private void SetAutoWorkspace(string sAuto) {
             try {
-                bool b = Convert.ToBoolean(sAuto);
-                this.AutoWorkspace = b;
+                this.AutoWorkspace = Convert.ToBoolean(sAuto);
             } catch (Exception e) {
                 ErrorReport.ReportException(e, "SetAutoWorkspace");
             }
@@ -1029,7 +1019,7 @@ namespace MosaicDesigner {
                 LinkedListNode<Tile> node;
                 Tile t = TileAt(i, out node);
                 if (!bWriteSelectedTilesOnly || t.Selected) {
-                    if (t.GroupID == 0) {
+                    if (t.GroupID == Group.INVALID) {
                         WriteTileToXML(xw, t);
                     } else if (!groupIDsProcessedAlready.Contains(t.GroupID)) {
                         xw.WriteStartElement("group");
@@ -1144,10 +1134,10 @@ namespace MosaicDesigner {
 
             // Centres are in millimetres; dividing by 25.4 converts them to inches before
             // formatting.
-            string t_ctxXftin = Utilities.FormatFtIn(ctr.X / 25.4, false, false, true, false);
-            string t_ctxYftin = Utilities.FormatFtIn(ctr.Y / 25.4, false, false, true, false);
-            xw.WriteAttributeString("ctrXftin", t_ctxXftin);
-            xw.WriteAttributeString("ctrYftin", t_ctxYftin);
+            string sCtrXftin = Utilities.FormatFtIn(ctr.X / 25.4, false, false, true, false);
+            string sCtrYftin = Utilities.FormatFtIn(ctr.Y / 25.4, false, false, true, false);
+            xw.WriteAttributeString("ctrXftin", sCtrXftin);
+            xw.WriteAttributeString("ctrYftin", sCtrYftin);
 
             xw.WriteEndElement();   // tile
         }
@@ -1198,7 +1188,7 @@ namespace MosaicDesigner {
                 HashSet<int> nGrps = new HashSet<int>();
                 foreach (Tile t in m_Tiles) {
                     if (t.Selected) {
-                        if(t.GroupID == 0) 
+                        if(t.GroupID == Group.INVALID) 
                             nSinglesCount++;
                         else 
                             nGrps.Add(t.GroupID);
@@ -1253,7 +1243,7 @@ namespace MosaicDesigner {
         }
 
         public void SelectGroup(int groupID, bool bSelect) {
-            if (groupID != 0) {
+            if (groupID != Group.INVALID) {
                 foreach (Tile t in m_Tiles) {
                     if (t.GroupID == groupID) {
                         if (t.Selected != bSelect) {
@@ -1266,9 +1256,7 @@ namespace MosaicDesigner {
         }
         public void DoSelectAll(bool bSelected = true) {
             try {
-                Tile t;
-                foreach (Tile tt in m_Tiles) {
-                    t = tt;
+                foreach (Tile t in m_Tiles) {
                     if (t.Selected != bSelected) {
                         t.Selected = bSelected;
                         t.Focused = false;
@@ -1277,8 +1265,7 @@ namespace MosaicDesigner {
                 }
                 // Selecting all focuses the first tile in layer order.
                 if (bSelected && m_Tiles.Count > 0) {
-                    t = m_Tiles.First.Value;
-                    t.Focused = true;
+                    m_Tiles.First.Value.Focused = true;
                 }
             } catch (Exception e) {
                 ErrorReport.ReportException(e, "DoSelectAll");
@@ -1292,8 +1279,7 @@ namespace MosaicDesigner {
                 System.Collections.ArrayList newTiles = new System.Collections.ArrayList();
                 bool bMoveNewTiles = (mmDx != 0) || (mmDy != 0);
                 Dictionary<int, int> newGroups = new Dictionary<int,int>();
-                foreach (Tile t in m_Tiles) {
-                    Tile tSel = t;
+                foreach (Tile tSel in m_Tiles) {
                     if (tSel.Selected) {
                         Tile tNew = new Tile(tSel);
                         newTiles.Add(tNew);
@@ -1304,7 +1290,7 @@ namespace MosaicDesigner {
                         tSel.Focused = false;
                         tNew.Selected = true;   // select new list
 
-                        if (tSel.GroupID != 0) { //re-group new tiles together with new group ID
+                        if (tSel.GroupID != Group.INVALID) { //re-group new tiles together with new group ID
                             int nGroupID;
                             // Each original group maps to one freshly allocated ID, so copies stay
                             // grouped with each other but apart from their sources.
@@ -1326,8 +1312,7 @@ namespace MosaicDesigner {
                 }
                 // New tiles are appended after the loop because adding to m_Tiles while
                 // enumerating it would throw.
-                foreach (object obj in newTiles) {
-                    Tile tNew = (Tile)obj;
+                foreach (Tile tNew in newTiles) {
                     m_Tiles.AddLast(tNew);
                 }
             } catch (Exception e) {

@@ -9,7 +9,7 @@ namespace MosaicDesigner
 	/// </summary>
 	public class Tile : RectangularThing
 	{
-		static public Font x_NameFont = new Font("arial", (float)10.25);
+		static public Font x_NameFont = new Font("arial", 10.25f);
 		static public Font x_IDfont = new Font("arial", 9);
 
 		private TileableDisplay		m_Display;
@@ -23,7 +23,7 @@ namespace MosaicDesigner
 		public RectAnchor			DragHandle = RectAnchor.Invalid;
 
 		private RectangularThing	_activeArea = new RectangularThing();
-		public int					GroupID = 0;
+		public int					GroupID = Group.INVALID;
 
 		public Tile()
 		{
@@ -51,7 +51,7 @@ namespace MosaicDesigner
 			SetDisplay(new TileableDisplay(t.m_Display));
 			ID = "";
 			Selected = t.Selected;
-			GroupID = 0;
+			GroupID = Group.INVALID;
 			Anchor = RectAnchor.Invalid;
 			AnchorIsForRotation = false;
 		}
@@ -377,7 +377,7 @@ namespace MosaicDesigner
 
 		private void PaintRotationAnchor(RectAnchor which, Graphics g)
 		{
-			PointF ptAnchor = new PointF();
+			PointF ptAnchor;
 			GetAnchorPxWork(which, out ptAnchor);
 			PaintRotationAnchor(s_View, ptAnchor, g);
 		}
