@@ -60,7 +60,7 @@ namespace MosaicDesigner
             m_Resolution.Height = h;
             // The ratio is cached here; ChangeResolution compares against it to decide whether the
             // mm height must be recomputed.
-            m_AspectRatio = (float)w / (float)h;
+            m_AspectRatio = (float)w / h;
         }
 
         /// <summary>
@@ -192,14 +192,14 @@ namespace MosaicDesigner
         {
             SetRotation(0);
             float mmX, mmY, mmWidth, mmHeight;
-            float mmResDragRectAspect = mmDestWidth / mmDestHeight;
+            float destAspect = mmDestWidth / mmDestHeight;
             // True when the content is proportionally wider than the target area.
-            bool bTvWiderThanDragRect = mmResDragRectAspect < m_AspectRatio;
+            bool bWiderThanDest = destAspect < m_AspectRatio;
 
             // Fit inside scales to the limiting side, so a wider picture matches the width. Fill
             // does the opposite, so the picture covers the area and overflows the other side.
-            bool bScaleToWidth = (bTvWiderThanDragRect && bFitInside) ||
-                (!bTvWiderThanDragRect && !bFitInside);
+            bool bScaleToWidth = (bWiderThanDest && bFitInside) ||
+                (!bWiderThanDest && !bFitInside);
 
             if (bScaleToWidth)
             {

@@ -193,8 +193,7 @@ namespace MosaicDesigner
                 {
                     // Everything from the first digit to the end must parse as a number, so "A12"
                     // gives 12 but "12B" throws and yields 0.
-                    var id = Convert.ToInt32(addr.Substring(firstDigitIndex));
-                    return id;
+                    return Convert.ToInt32(addr.Substring(firstDigitIndex));
                 }
             }
 
@@ -273,8 +272,7 @@ namespace MosaicDesigner
 
                 if (bReadReply)
                 {
-                    string reply = com.ReadLine();
-                    return reply;
+                    return com.ReadLine();
                 }
             }
 
@@ -299,8 +297,6 @@ namespace MosaicDesigner
                 // no reply is read.
                 if (!AddrIsWild && !string.IsNullOrEmpty(sCmd))
                 {
-                    bool bPointToPoint = !AddrIsEmpty;
-
                     if (!sCmd.EndsWith("?"))
                         sCmd += "?";
 

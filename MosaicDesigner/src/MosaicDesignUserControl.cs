@@ -331,22 +331,18 @@ namespace MosaicDesigner
         if (m_Design == null) return; // Nothing to hover over or drag before InitDesign...
         Point Loc = e.Location;
 
-        // The names say px but the values are mm work coordinates. They are used only for finding
-        // the anchor; PickTile takes raw pixels.
+        // The anchor is found in mm work coordinates; PickTile takes raw pixels.
         float mmxloc = s_View.PixelsClientToMmWorkX(Loc.X, 0);
-        float pxxloc = mmxloc;
-
         float mmyloc = s_View.PixelsClientToMmWorkY(Loc.Y, 0);
-        float pxyloc = mmyloc;
 
-        PointF LocPx = new PointF(pxxloc, pxyloc); // Convert to float...
+        PointF mmLoc = new PointF(mmxloc, mmyloc);
 
         if (e.Button == MouseButtons.None)  // Mouse is floating...
         {
           Tile t = m_Design.PickTile(e.Location);
           if (t != null)
           {
-            RectAnchor anchor = t.PickNearestActiveAnchor(LocPx);
+            RectAnchor anchor = t.PickNearestActiveAnchor(mmLoc);
             // Same-anchor hovers do nothing, so moving inside one anchor zone causes no repaint.
             if (anchor != s_LastAnchor)  // Update dragHandle overlay only when necessary...
             {

@@ -112,8 +112,8 @@ namespace MosaicDesigner
 			PhyHeader rsp_hdr = PhyHeader.Read(com);
 			if (rsp_hdr != null)
 			{
-				byte[] PXE_block = rsp_hdr.ReadPayload(com);
-				if (PXE_block != null)
+				byte[] rsp_payload = rsp_hdr.ReadPayload(com);
+				if (rsp_payload != null)
 				{
 					// Acknowledges as soon as the payload is read, before any validation, so the
 					// device can finish the call even when the reply is rejected below.
@@ -121,17 +121,17 @@ namespace MosaicDesigner
 
 					// The payload starts with the APP header itself, so it is parsed at index 0
 					// while the RPC header is looked for at AppHeader.DataOffset (16).
-					AppHeader rsp_app = new AppHeader(PXE_block);
+					AppHeader rsp_app = new AppHeader(rsp_payload);
 					if (rsp_app.IsRpcReplyHeader)
 					{
 						// validate the RPC header and extract the Mosaic return value
-						int verified_offset = call.ParseResponse(PXE_block
+						int verified_offset = call.ParseResponse(rsp_payload
 													, AppHeader.DataOffset
 													, rsp_app.PayloadSize);
 						if (verified_offset >= 0)
 						{
 							nParamDataOffset = verified_offset;
-							abPayload = PXE_block;
+							abPayload = rsp_payload;
 							retv = true;
 						}
 					}
@@ -781,9 +781,7 @@ namespace MosaicDesigner
 			{
 				get
 				{
-					UInt32 size = 4;
-					size += DataSize;
-					return size;
+					return 4 + DataSize;
 				}
 			}
 			/// <summary>
@@ -886,8 +884,8 @@ namespace MosaicDesigner
 			/// </summary>
 			public void FormatRequest(byte[] buf, uint szArgs)
 			{
-				PhyHeader sym = new PhyHeader(AppHeader.DataSize + DataSize + szArgs);
-				sym.FormatData(buf);
+				PhyHeader phy = new PhyHeader(AppHeader.DataSize + DataSize + szArgs);
+				phy.FormatData(buf);
 				AppHeader app = new AppHeader(DataSize + szArgs);
 				app.FormatData(buf);
 				buf[DataOffset + 0] = ProtocolID; //must match exactly
@@ -953,7 +951,7 @@ namespace MosaicDesigner
 			{
 				uint len1 = safelen(sArg1), packMaxLen1 = len1 + 4 + 1;
 				uint szHeader = header.SizeSerialized;
-				uint restSize = packMaxLen1 + 8 + szHeader, szArgs = restSize;
+				uint szArgs = packMaxLen1 + 8 + szHeader;
 				byte[] request = NewRequest(szArgs);
 				SwapUIntToBytes(request, ArgsOffset, u32Arg1);
 				// string arg at 4-byte aligned offset	
@@ -978,7 +976,7 @@ namespace MosaicDesigner
 				SwapUIntToBytes(request, ArgsOffset + 9, offset);
 				SwapUIntToBytes(request, ArgsOffset + 13, cbData);
 				SwapUIntToBytes(request, ArgsOffset + 17, cbData);
-				Array.Copy(data, 0, request, ArgsOffset + 21, (int)cbData);
+				Array.Copy(data, 0, request, ArgsOffset + FileOpFixedArgsSize, (int)cbData);
 				return request;
 			}
 

@@ -82,19 +82,19 @@ namespace MosaicDesigner
   {
     public void AddPoint(SnapPoint pt, float loc)
     {
-      SnapList SortedList = null;
+      SnapList list = null;
 
       if (ContainsKey(loc))
       {
-        SortedList = this[loc];
+        list = this[loc];
       }
       else
       {
-        SortedList = new SnapList();
-        Add(loc, SortedList);
+        list = new SnapList();
+        Add(loc, list);
       }
 
-      SortedList.Add(pt);
+      list.Add(pt);
     }
 
     public void AddPointX(SnapPoint pt)
@@ -236,8 +236,8 @@ namespace MosaicDesigner
         }
         else
         {
-          float minWithin = (float)(fromLoc - mmWithin);
-          float maxWithin = (float)(fromLoc + mmWithin);
+          float minWithin = fromLoc - mmWithin;
+          float maxWithin = fromLoc + mmWithin;
 
           // Window covering the whole range: do a linear scan that stops at the first key beyond
           // tolerance.
