@@ -1025,9 +1025,9 @@ namespace MosaicDesigner {
                         xw.WriteStartElement("group");
                         // Writing a group includes every member tile, even unselected ones when
                         // only the selection is written.
-                        foreach (Tile tt in m_Tiles) {
-                            if (tt.GroupID == t.GroupID) {
-                                WriteTileToXML(xw, tt);
+                        foreach (Tile tMember in m_Tiles) {
+                            if (tMember.GroupID == t.GroupID) {
+                                WriteTileToXML(xw, tMember);
                             }
                         }
                         xw.WriteEndElement(); // "group"
